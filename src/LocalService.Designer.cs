@@ -31,6 +31,7 @@ namespace PrintingService
             // LocalService
             // 
             this.ServiceName = "Service1";
+            this.CanPauseAndContinue = true;
             ((System.ComponentModel.ISupportInitialize)(this.eventLog)).EndInit();
         }
 
