@@ -63,6 +63,7 @@ namespace PrintingService
         public void OnTimer(object sender, ElapsedEventArgs args)
         {
             if (IsRunning()) return;
+            running = true;
 
             try
             {
@@ -74,7 +75,6 @@ namespace PrintingService
                 LocalPrintingConfigValues configValues = cLoader.GetConfigValues();
 
                 string startMode = configValues.start_mode;
-                running = true;
                 if (startMode == null || startMode.Trim().Length == 0) startMode = KafkaStart;
 
                 if (startMode.Equals(KafkaStart))
@@ -97,6 +97,7 @@ namespace PrintingService
             {
                 eventLog.WriteEntry("Start Error: " + e.ToString(), EventLogEntryType.Error, 4);
                 running = false;
+                httpListener?.Close();
             }
         }
 
@@ -108,6 +109,7 @@ namespace PrintingService
             {
                 kafkaService.Stop();
             }
+            httpListener?.Close();
         }
 
         protected override void OnContinue()
@@ -129,6 +131,7 @@ namespace PrintingService
         private int eventId = 1;
         private bool running;
         private KafkaConsumerService kafkaService;
+        private HttpListener httpListener;
 
         private bool IsRunning()
         {
@@ -141,7 +144,7 @@ namespace PrintingService
             if (hostServer == null || hostServer.Length == 0)
                 throw new Exception("Server Host (server_host) is mandatory");
 
-            HttpListener httpListener = new HttpListener();
+            httpListener = new HttpListener();
             httpListener.Prefixes.Add(hostServer);
             httpListener.Start();
 
@@ -172,13 +175,12 @@ namespace PrintingService
                 reqBuilder.Append("User Agent: " + request.UserAgent).Append("\n");
                 eventLog.WriteEntry(reqBuilder.ToString());
 
-                MemoryStream ms = new MemoryStream();
-                request.InputStream.CopyTo(ms);
-
                 byte[] data = null;
 
                 try
                 {
+                    MemoryStream ms = new MemoryStream();
+                    request.InputStream.CopyTo(ms);
                     IReceiverWrapper receiverContent = apiListener.GetWrapper(request.RawUrl.Replace("/", ""), ms.ToArray());
                     var sendMessage = JsonConvert.SerializeObject(apiListener.ProcessDocument(receiverContent).GetValues());
                     data = Encoding.UTF8.GetBytes(sendMessage);
@@ -186,7 +188,7 @@ namespace PrintingService
                 catch (Exception e)
                 {
                     ErrorSender error = new ErrorSender();
-                    error.SetError(e.StackTrace);
+                    error.SetError(e.Message);
                     data = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(error.GetValues()));
                 }
 

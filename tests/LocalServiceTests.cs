@@ -48,17 +48,24 @@ namespace PrintingService.Tests
         [Fact]
         public void PrintsDocumentsOverHttp()
         {
-            Start(new TestedService(), "\"start_mode\": \"http\", \"server_host\": \"http://127.0.0.1:8081/\", ");
+            string config = "\"start_mode\": \"http\", \"server_host\": \"http://127.0.0.1:8081/\", ";
+            TestedService service = new TestedService();
+            Thread thread = Start(service, config);
 
             Assert.Equal("{\"number\":1,\"total\":6.0}", Post("invoice", Invoice));
             Assert.Equal("{\"number\":2,\"total\":6.0}", Post("invoice", Invoice));
-            Assert.StartsWith("{\"error\":", Post("refund", Invoice));
+            Assert.Equal("{\"error\":\"Unsupported document type \\\"refund\\\"\"}", Post("refund", Invoice));
             Assert.StartsWith("{\"error\":", Post("invoice", EmptyInvoice));
 
             string[] lines = File.ReadAllLines(paper);
             Assert.Equal(10, lines.Length);
             Assert.Equal("FISCAL NO 1", lines[4]);
             Assert.Equal("FISCAL NO 2", lines[9]);
+
+            service.StopService();
+            Assert.True(thread.Join(TimeSpan.FromSeconds(30)));
+            Start(new TestedService(), config);
+            Assert.Equal("{\"number\":3,\"total\":6.0}", Post("invoice", Invoice));
         }
 
         [Fact]
